@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Celeste.Mod;
 using Microsoft.Xna.Framework.Input;
 using Monocle;
 
