@@ -166,6 +166,13 @@ namespace FurinaTransform.Tests
             Assert.Equal(World.Pneuma + "/player/", world.Player.Sprite.Path);
             Assert.Equal("event:/ui/main/button_select", Audio.Played.Last());
             Assert.Single(world.Level.Displacement.Bursts);
+
+            // A refresh that throws leaves SMH+'s skin and the stored form as they were.
+            SkinModHelperPlusSettings smh = SkinModHelperPlusModule.Settings;
+            SkinModHelperPlusModule.Instance._Settings = null;
+            try { Swap(); }
+            finally { SkinModHelperPlusModule.Instance._Settings = smh; }
+            Assert.Equal((World.Pneuma, ArkheForm.Pneuma), (smh.SelectedPlayerSkin, Form));
         }
 
         [Fact]
